@@ -8,7 +8,7 @@ using System.Data;
 using System.Web.Http;
 using MyLog4Net;
 using DataLinkMesWork;
-using DataLinkMesWork1;
+using MelteTra;
 using System.Data.SqlClient;
 using System.Net.Http;
 using System.Net.Sockets;
@@ -62,7 +62,7 @@ namespace MisDataSaveDate
 
                 };
                 DataTable dt = null;
-                DataAccess.ExecuteStoredProcedure("接口_IOT接口交互日志_请求记录", ref sqlParameters1, out dt, out errMsg);
+                SqlOperation.ExecuteStoredProcedure("接口_IOT接口交互日志_请求记录", sqlParameters1, out dt, out errMsg);
 
 
                 OnlineCheckData msgObj = JsonConvert.DeserializeObject<OnlineCheckData>(sObj);
@@ -95,7 +95,7 @@ namespace MisDataSaveDate
                 };
                 sqlParameters[5].Direction = ParameterDirection.Output;
 
-                DataAccess.ExecuteStoredProcedure("测量数据合格索引_增加_测试设备", ref sqlParameters, out errMsg);
+                SqlOperation.ExecuteStoredProcedure("测量数据合格索引_增加_测试设备", sqlParameters, out errMsg);
                 if (errMsg!="")
                 {
                     throw new Exception(errMsg);
@@ -121,7 +121,7 @@ namespace MisDataSaveDate
                         new SqlParameter("@测量项目", checkData.CheckName),
                         new SqlParameter("@测量单位", checkData.Unit),
                     };
-                    DataAccess.ExecuteStoredProcedure("测量数据合格_增加_测试设备", ref sqlParameters, out errMsg);
+                    SqlOperation.ExecuteStoredProcedure("测量数据合格_增加_测试设备", sqlParameters, out errMsg);
                     if (errMsg != "")
                     {
                         throw new Exception(errMsg);
@@ -221,7 +221,7 @@ namespace MisDataSaveDate
 
                 };
                 DataTable dt = null;
-                DataAccess.ExecuteStoredProcedure("接口_IOT接口交互日志_请求记录", ref sqlParameters1, out dt, out errMsg);
+                SqlOperation.ExecuteStoredProcedure("接口_IOT接口交互日志_请求记录", sqlParameters1, out dt, out errMsg);
 
 
                 OnlineCheckData msgObj = JsonConvert.DeserializeObject<OnlineCheckData>(sObj);
@@ -246,7 +246,7 @@ namespace MisDataSaveDate
                     new SqlParameter("@工位号", msgObj.OpCode)
                 };
 
-                DataAccess.ExecuteStoredProcedure("ALDETOR_测量数据合格_查询测试次数_测试设备", ref sqlParameters, out dt, out errMsg);
+                SqlOperation.ExecuteStoredProcedure("ALDETOR_测量数据合格_查询测试次数_测试设备", sqlParameters, out dt, out errMsg);
                 if (errMsg != "")
                 {
                     throw new Exception(errMsg);
@@ -303,7 +303,7 @@ namespace MisDataSaveDate
 
                 };
                 DataTable dt = null;
-                DataAccess.ExecuteStoredProcedure("接口_IOT接口交互日志_请求记录", ref sqlParameters1, out dt, out errMsg);
+                SqlOperation.ExecuteStoredProcedure("接口_IOT接口交互日志_请求记录", sqlParameters1, out dt, out errMsg);
 
 
                 PrintTaskData msgObj = JsonConvert.DeserializeObject<PrintTaskData>(sObj);
@@ -328,6 +328,7 @@ namespace MisDataSaveDate
 
                 try
                 {
+                    socket.Connect(MesServerMisDataFun.Printer_IP, MesServerMisDataFun.Printer_Port);
                     if (socket.Connected)
                     {
                         byte[] datasend = Encoding.UTF8.GetBytes(strSend);

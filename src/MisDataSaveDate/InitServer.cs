@@ -22,6 +22,7 @@ namespace MisDataSaveDate
             config = new HttpSelfHostConfiguration(url);
 
             config.EnableCors(new System.Web.Http.Cors.EnableCorsAttribute(origins: "*", headers: "*", methods: "*"));
+            config.Services.Replace(typeof(IContentNegotiator), new JsonContentNegotiator(new JsonMediaTypeFormatter()));
             config.MapHttpAttributeRoutes();
             config.Routes.MapHttpRoute(
                name: "API Default",
