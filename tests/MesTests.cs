@@ -11,6 +11,7 @@ using System.Windows.Forms;
 using MelteTra;
 using MES_SIGNAL_CONF;
 using MisDataSaveDate;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -116,16 +117,22 @@ namespace MES.Tests
             string engine = Guid.NewGuid().ToString("N").Substring(0, 20);
             long log = LogLength();
             JObject res = Post("/OnlineCheckData", CheckData("m-op040", "OP040", engine, 1));
-            Assert.Equal("200", res["Code"]);
-            Assert.Equal("m-op040", res["MsgId"]);
+            Assert.Equal("200", (string)res["Code"]);
+            Assert.Equal("m-op040", (string)res["MsgId"]);
             DataTable items = Query($"SELECT i.[TagID], i.[TagValue], i.[Id_tagCF] = h.[Id_tagCF] FROM [测量数据合格] i JOIN [测量数据合格索引] h ON h.[EngineID] = i.[EngineID] WHERE i.[EngineID] = '{engine}' AND i.[工位号] = 'OP040' ORDER BY i.[TagID]");
             Assert.Equal(new object[] { "C1", "2.1", 1L }, items.Rows[0].ItemArray);
             Assert.Equal("C2", items.Rows[1]["TagID"]);
             Assert.Contains("OP040 - [INFO][MIS] MES工作完成！", NewLogLines(log));
 
             log = LogLength();
-            Assert.Equal("200", Post("/OnlineCheckData", CheckData("m-op020", "OP020", engine, 1))["Code"]);
+            Assert.Equal("200", (string)Post("/OnlineCheckData", new JObject { ["MsgId"] = "m0", ["OpCode"] = "OP020", ["ProductionCode"] = engine }.ToString())["Code"]);
             string lines = NewLogLines(log);
+            Assert.Contains("OP020 发动机 " + engine + " 检测数据未保存", lines);
+            Assert.DoesNotContain("MES工作完成！", lines);
+
+            log = LogLength();
+            Assert.Equal("200", (string)Post("/OnlineCheckData", CheckData("m-op020", "OP020", engine, 1))["Code"]);
+            lines = NewLogLines(log);
             Assert.Contains("OP020 发动机 " + engine + " 检测数据已保存", lines);
             Assert.Contains("OP020 - [INFO][MIS] MES工作完成！", lines);
         }
@@ -136,12 +143,13 @@ namespace MES.Tests
             string engine = Guid.NewGuid().ToString("N").Substring(0, 20);
             Post("/OnlineCheckData", CheckData("m1", "OP020", engine, 1));
             Post("/OnlineCheckData", CheckData("m2", "OP020", engine, 2));
-            Post("/OnlineCheckData", CheckData("m3", "OP010", engine, 2));
+            Post("/OnlineCheckData", CheckData("m3", "OP020", engine, 2));
+            Post("/OnlineCheckData", CheckData("m4", "OP010", engine, 2));
             string count = new JObject { ["MsgId"] = "c1", ["OpCode"] = "OP020", ["ProductionCode"] = engine }.ToString();
             JObject res = Post("/OnlineCheckDataCount", count);
-            Assert.Equal("200", res["Code"]);
-            Assert.Equal(new JObject { ["CheckCountOk"] = 1, ["CheckCountNg"] = 1 }, res["Data"]);
-            Assert.Equal(new JObject { ["CheckCountOk"] = 0, ["CheckCountNg"] = 0 }, Post("/OnlineCheckDataCount", count.Replace(engine, "NOENGINE"))["Data"]);
+            Assert.Equal("200", (string)res["Code"]);
+            Assert.Equal("{\"CheckCountOk\":1,\"CheckCountNg\":2}", res["Data"].ToString(Formatting.None));
+            Assert.Equal("{\"CheckCountOk\":0,\"CheckCountNg\":0}", Post("/OnlineCheckDataCount", count.Replace(engine, "NOENGINE"))["Data"].ToString(Formatting.None));
         }
 
         [Theory]
@@ -152,8 +160,8 @@ namespace MES.Tests
         public void OnlineCheckData_rejects_bad_requests(string body, string message)
         {
             JObject res = Post("/OnlineCheckData", body);
-            Assert.Equal("500", res["Code"]);
-            Assert.Equal(message, res["Message"]);
+            Assert.Equal("500", (string)res["Code"]);
+            Assert.Equal(message, (string)res["Message"]);
         }
 
         [Fact]
@@ -165,7 +173,8 @@ namespace MES.Tests
             {
                 var received = printer.AcceptTcpClientAsync().ContinueWith(t => new StreamReader(t.Result.GetStream()).ReadToEnd());
                 JObject res = Post("/ReceivePrintTask", "{\"printTemplete\":\"T1\",\"productCode\":\"E123\",\"printDate\":\"2026-12-11\"}");
-                Assert.Equal("200", res["Code"]);
+                Assert.Equal("200", (string)res["Code"]);
+                Assert.True(received.Wait(5000));
                 Assert.Equal("MARK|T1|E123,2026-12-11", received.Result);
             }
             finally
@@ -178,7 +187,7 @@ namespace MES.Tests
         public void ReceivePrintTask_reports_an_offline_printer()
         {
             JObject res = Post("/ReceivePrintTask", "{\"printTemplete\":\"T1\",\"productCode\":\"E123\",\"printDate\":\"2026-12-11\"}");
-            Assert.Equal("500", res["Code"]);
+            Assert.Equal("500", (string)res["Code"]);
             Assert.StartsWith("发送打印数据失败:", res["Message"].ToString());
         }
 
