@@ -65,7 +65,7 @@ namespace MES.Tests
         {
             Assert.NotEqual(Analysis_MOM_Msg.UuidUtil(), Analysis_MOM_Msg.UuidUtil());
             Assert.True(Guid.TryParse(Analysis_MOM_Msg.UuidUtil(), out _));
-            long before = (long)(DateTime.Now - new DateTime(1970, 1, 1)).TotalSeconds;
+            long before = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
             Assert.InRange(Analysis_MOM_Msg.GetTimeStamp(), before, before + 2);
         }
 
