@@ -198,17 +198,17 @@ namespace MES_SIGNAL_CONF
             WriteLog("写入数据库表：" + dtBasicVariableDeviceTypeMapping.TableName);
         }
 
-        private void UpdateOpTable(DataTable dt, string 工位代码, string opName, string opNameName, string ip, string dbName)
+        private void UpdateOpTable(DataTable dt, string 工位代码, string 工位号, string opName, string ip, string dbName)
         {
             foreach (DataRow dr in dt.Rows)
             {
                 string tag = dr["TagID"].ToString();
                 dr["TagID"] = tag.Replace("****", 工位代码.PadLeft(4, '0'));
-                dr["工位号"] = opName;
-                dr["数据来源"] = opNameName;
+                dr["工位号"] = 工位号;
+                dr["数据来源"] = opName;
                 dr["IP"] = ip;
                 dr["DbName"] = dbName;
-                dr["监控组"] = dr["监控组"].ToString() + "_" + opName;
+                dr["监控组"] = dr["监控组"].ToString() + "_" + 工位号;
             }
         }
 
